@@ -1,0 +1,8 @@
+namespace ScreenStepsCapture.IPC;
+
+public enum AppMode
+{
+    CheckPermission,
+    BootstrapPermission,
+    Capture
+}
