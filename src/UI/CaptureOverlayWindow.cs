@@ -381,13 +381,12 @@ public partial class CaptureOverlayWindow : Window
                 Timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")
             };
 
-            // The bitmap is disposed only on the success path. If WritePNG throws, the catch below
-            // reports the error without disposing it.
             croppedBitmap.Dispose();
             Output.Finish(ResultStatus.Ok, payload, 0, _outputFile);
         }
         catch (Exception ex)
         {
+            croppedBitmap.Dispose();
             var errorPayload = new ResultPayload
             {
                 Status = ResultStatus.Error,
