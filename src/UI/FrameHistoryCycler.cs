@@ -68,7 +68,7 @@ namespace ScreenStepsCapture.UI
             var primaryScale = DisplayGeometry.GetDpiScale(primaryScreen);
 
             var recordedDisplayId = (entry.DisplayInfo?.Id ?? string.Empty).Trim();
-            var point = entry.SelectionPoints;
+            var selectionPoints = entry.SelectionPoints;
 
             System.Drawing.Rectangle sourceBounds;
             System.Drawing.Rectangle selectionPx;
@@ -80,7 +80,7 @@ namespace ScreenStepsCapture.UI
                 {
                     sourceBounds = sourceScreen.Bounds;
                     var sourceScale = DisplayGeometry.GetDpiScale(sourceScreen);
-                    var sourcePhysical = DisplayGeometry.ScaleDipRectToPhysical(point, sourceScale);
+                    var sourcePhysical = DisplayGeometry.ScaleDipRectToPhysical(selectionPoints, sourceScale);
                     selectionPx = DisplayGeometry.GlobalRectFromDisplayRelative(sourcePhysical, sourceBounds);
                 }
                 else
@@ -90,15 +90,15 @@ namespace ScreenStepsCapture.UI
                     // primary screen.
                     sourceBounds = primaryBounds;
                     var fallbackSize = new System.Drawing.Size(
-                        (int)Math.Round(point.Width * primaryScale),
-                        (int)Math.Round(point.Height * primaryScale));
+                        (int)Math.Round(selectionPoints.Width * primaryScale),
+                        (int)Math.Round(selectionPoints.Height * primaryScale));
                     selectionPx = DisplayGeometry.CenteredFallbackRect(sourceBounds, fallbackSize);
                 }
             }
             else
             {
                 sourceBounds = primaryBounds;
-                var sourcePhysical = DisplayGeometry.ScaleDipRectToPhysical(point, primaryScale);
+                var sourcePhysical = DisplayGeometry.ScaleDipRectToPhysical(selectionPoints, primaryScale);
                 selectionPx = DisplayGeometry.GlobalRectFromDisplayRelative(sourcePhysical, sourceBounds);
             }
 
