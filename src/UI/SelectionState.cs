@@ -136,19 +136,19 @@ namespace ScreenStepsCapture.UI
             {
                 if (!IsDraggingSelection || !SelectedRect.HasValue || !DragCurrent.HasValue) return null;
 
-                var current = SelectedRect.Value;
-                var follow = DragCurrent.Value;
+                var selected = SelectedRect.Value;
+                var pointer = DragCurrent.Value;
 
                 // Subtracting the grab offset keeps the grabbed point under the cursor, instead of
                 // snapping the frame's corner to it.
-                var newLeft = follow.X - DragOffset.Width;
-                var newTop = follow.Y - DragOffset.Height;
+                var newLeft = pointer.X - DragOffset.Width;
+                var newTop = pointer.Y - DragOffset.Height;
 
                 var rect = new Rectangle(
                     newLeft,
                     newTop,
-                    current.Width,
-                    current.Height
+                    selected.Width,
+                    selected.Height
                 );
 
                 return ClampToDisplayBounds(rect);
