@@ -526,14 +526,14 @@ public partial class CaptureOverlayWindow : Window
         // EvenOdd makes the inner rectangle a hole in the outer one, leaving the selection
         // undimmed. The outer figure uses ActualWidth/Height, which are 0 before the first layout,
         // so there is no scrim until then.
-        var group = new PathGeometry { FillRule = FillRule.EvenOdd };
+        var geometry = new PathGeometry { FillRule = FillRule.EvenOdd };
 
         // Add entire screen rect
         var outerFigure = new PathFigure { StartPoint = new Point(0, 0), IsClosed = true };
         outerFigure.Segments.Add(new LineSegment(new Point(ActualWidth, 0), true));
         outerFigure.Segments.Add(new LineSegment(new Point(ActualWidth, ActualHeight), true));
         outerFigure.Segments.Add(new LineSegment(new Point(0, ActualHeight), true));
-        group.Figures.Add(outerFigure);
+        geometry.Figures.Add(outerFigure);
 
         if (cutoutRect is { } rectVal && rectVal.Width > 0 && rectVal.Height > 0)
         {
@@ -547,10 +547,10 @@ public partial class CaptureOverlayWindow : Window
             innerFigure.Segments.Add(new LineSegment(new Point(localRect.Right, localRect.Top), true));
             innerFigure.Segments.Add(new LineSegment(new Point(localRect.Right, localRect.Bottom), true));
             innerFigure.Segments.Add(new LineSegment(new Point(localRect.Left, localRect.Bottom), true));
-            group.Figures.Add(innerFigure);
+            geometry.Figures.Add(innerFigure);
         }
 
-        ScrimPath.Data = group;
+        ScrimPath.Data = geometry;
         ScrimPath.Visibility = Visibility.Visible;
     }
 
